@@ -214,6 +214,5 @@ public sealed class BatchRunner
     /// oriented), and exception messages can be multi-line.
     /// </summary>
     private static string OneLine(string message)
-        => string.Join(" ", message.Split(['\r', '\n'],
-            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        => string.Join(" ", message.Split(['\r', '\n']).Select(line => line.Trim()).Where(line => line.Length > 0));
 }

@@ -78,7 +78,7 @@ internal sealed class OfficeEmailConverter : IEmailConverter, IDisposable
         {
             // The engine stopped answering. Recreate it next time instead of holding
             // every remaining file hostage to a dead session.
-            _log(LogLevel.Warning,
+            _log(LogLevel.Warn,
                "Outlook or Word stopped responding. It will be restarted for the next email.");
             // Both engines are dropped, because the shared check can't tell which one died. The
             // Ensure methods rebuild them on the next call.
@@ -306,7 +306,7 @@ internal sealed class OfficeEmailConverter : IEmailConverter, IDisposable
         }
         catch (Exception e)
         {
-            _log(LogLevel.Warning, "Error while closing Word: " + e.Message);
+            _log(LogLevel.Warn, "Error while closing Word: " + e.Message);
         }
         finally { ForgetWord(); }
     }
@@ -342,7 +342,7 @@ internal sealed class OfficeEmailConverter : IEmailConverter, IDisposable
         }
         catch (Exception e)
         {
-            _log(LogLevel.Warning, "Error while closing Outlook: " + e.Message);
+            _log(LogLevel.Warn, "Error while closing Outlook: " + e.Message);
         }
         finally { ForgetOutlook(); }
     }

@@ -67,7 +67,7 @@ internal sealed class RunLogFile : IDisposable
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                 {
-                    Write(LogLevel.Warning, "Couldn't delete old log " + System.IO.Path.GetFileName(old) + ": " + e.Message);
+                    Write(LogLevel.Warn, "Couldn't delete old log " + System.IO.Path.GetFileName(old) + ": " + e.Message);
                 }
             }
         }

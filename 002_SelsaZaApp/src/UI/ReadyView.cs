@@ -395,10 +395,9 @@ internal sealed class ReadyView : UserControl
         using var dialog = new FolderBrowserDialog
         {
             Description = "Folder with the emails",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = false,
         };
-        if (Directory.Exists(InputFolder)) dialog.InitialDirectory = InputFolder;
+        if (Directory.Exists(InputFolder)) dialog.SelectedPath = InputFolder;
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
 
         _input.Text = dialog.SelectedPath;
@@ -410,11 +409,10 @@ internal sealed class ReadyView : UserControl
         using var dialog = new FolderBrowserDialog
         {
             Description = "Folder for the PDFs",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true, // making a folder is often why someone browses here
         };
-        if (Directory.Exists(OutputFolder)) dialog.InitialDirectory = OutputFolder;
-        else if (Directory.Exists(InputFolder)) dialog.InitialDirectory = InputFolder;
+        if (Directory.Exists(OutputFolder)) dialog.SelectedPath = OutputFolder;
+        else if (Directory.Exists(InputFolder)) dialog.SelectedPath = InputFolder;
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
 
         _output.Text = dialog.SelectedPath;

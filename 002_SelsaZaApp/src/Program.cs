@@ -1,0 +1,14 @@
+using SelsaZa.App.UI;
+
+namespace SelsaZa.App;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
+    }
+}
