@@ -51,7 +51,7 @@ public sealed class OutlookItem
 
         var m = _message;
         var attachments = m.Attachments.Select(a => a is Storage.Attachment file ? file.FileName : ((Storage.Message)a).FileName);
-        var header = new[]
+        var header = new (string Name, string? Value)[]
         {
             ("From", m.Sender is { } sender ? $"{sender.DisplayName} <{sender.Email}>" : null),
             ("Sent", m.SentOn?.ToString("f")),
@@ -59,8 +59,8 @@ public sealed class OutlookItem
             ("Cc", m.GetEmailRecipients(RecipientType.Cc, false, false)),
             ("Subject", m.Subject),
             ("Attachments", string.Join("; ", attachments)),
-        }.Where(field => !string.IsNullOrEmpty(field.Item2))
-         .Select(field => $"<p><b>{field.Item1}:</b> {WebUtility.HtmlEncode(field.Item2)}</p>");
+        }.Where(field => !string.IsNullOrEmpty(field.Value))
+         .Select(field => $"<p><b>{field.Name}:</b> {WebUtility.HtmlEncode(field.Value)}</p>");
         var body = m.BodyHtml ?? "<p>" + WebUtility.HtmlEncode(m.BodyText ?? "").Replace("\n", "<br>") + "</p>";
 
         var html = "<html><body>" + string.Concat(header) + "<hr>" + body + "</body></html>";

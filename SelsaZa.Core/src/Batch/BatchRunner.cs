@@ -103,7 +103,7 @@ public sealed class BatchRunner
                 }
 
                 string source = files[i];
-                string name = OutputPathResolver.Split(source).Item2;
+                string name = OutputPathResolver.Split(source).FileName;
                 progress?.Report(new BatchProgress(i, files.Count, name, result.Converted, result.Skipped, result.Failed));
 
                 try
@@ -120,8 +120,8 @@ public sealed class BatchRunner
                         // file that skipping was meant to keep.
                         dest = OutputPathResolver.NextFreeName(dest, p => writtenThisRun.Contains(p) || (!request.ReplaceExisting && File.Exists(p)));
                         result.Renamed.Add(new RenamedOutput(source, dest));
-                        _log(LogLevel.Warn, $"Two emails want '{OutputPathResolver.Split(requested).Item2}'. "
-                            + $"Writing '{OutputPathResolver.Split(dest).Item2}' instead - " +
+                        _log(LogLevel.Warn, $"Two emails want '{OutputPathResolver.Split(requested).FileName}'. "
+                            + $"Writing '{OutputPathResolver.Split(dest).FileName}' instead - " +
                             $"this breaks 1:1 matching, check these two by hand: {source}");
                     }
                     else if (File.Exists(dest) && !request.ReplaceExisting)
@@ -131,7 +131,7 @@ public sealed class BatchRunner
                         continue;
                     }
 
-                    Directory.CreateDirectory(OutputPathResolver.Split(dest).Item1);
+                    Directory.CreateDirectory(OutputPathResolver.Split(dest).Directory);
 
                     // The converter is opened lazily, so a run where every email is skipped never
                     // starts it. Its failure surfaces inside the per-file try and is turned into
@@ -142,7 +142,7 @@ public sealed class BatchRunner
                     // not force a later one onto a renamed path.
                     writtenThisRun.Add(dest);
                     result.Converted++;
-                    _log(LogLevel.Success, "Converted: " + name + " -> " + OutputPathResolver.Split(dest).Item2);
+                    _log(LogLevel.Success, "Converted: " + name + " -> " + OutputPathResolver.Split(dest).FileName);
                 }
                 catch (ConverterUnavailableException ex)
                 {

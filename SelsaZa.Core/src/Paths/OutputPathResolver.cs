@@ -74,7 +74,7 @@ namespace SelsaZa.Core.Paths
         }
 
         /// <summary>Splits a path into its directory and file name, accepting either separator.</summary>
-        public static (string, string) Split(string path)
+        public static (string Directory, string FileName) Split(string path)
         {
             var separator = path.LastIndexOfAny(new[] { '\\', '/' });
             if (separator >= 0)
