@@ -58,7 +58,7 @@ internal sealed class RunLogFile : IDisposable
 
             // Modification times are captured before deleting anything. The log being written by
             // this run was just modified, so a 90-day cutoff should not remove it.
-            foreach (var old in LogRetention.ExpiredFiles(dated, DateTime.Now, 90))
+            foreach (var old in LogRetention.ExpiredFiles(dated, DateTime.Now, LogRetention.Days))
             {
                 try
                 {
