@@ -122,7 +122,7 @@ internal sealed class OfficeEmailConverter : IEmailConverter, IDisposable
         if (_msgBlocker != null)
             throw new InvalidOperationException(_msgBlocker);
 
-        dynamic outlook = EnsureOutlook();
+        dynamic session = EnsureOutlook();
 
         dynamic? item = null;
         try
@@ -131,7 +131,7 @@ internal sealed class OfficeEmailConverter : IEmailConverter, IDisposable
             {
                 // The server-gone case is left to the filter below and to Convert's handler, so
                 // that a dead Outlook still resets the session.
-                item = outlook.OpenSharedItem(msgPath);
+                item = session.OpenSharedItem(msgPath);
             }
             catch (COMException e) when (!Com.IsServerGone(e))
             {
