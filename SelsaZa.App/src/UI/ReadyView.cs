@@ -127,7 +127,7 @@ internal sealed class ReadyView : UserControl
         page.Controls.Add(_convert);
 
         var version = Theme.Label(
-            "Version " + System.Windows.Forms.Application.ProductVersion, Theme.Small, Theme.Muted);
+            "Version " + Application.ProductVersion, Theme.Small, Theme.Muted);
         version.Margin = new Padding(0, 24, 0, 0);
         page.Controls.Add(version);
 

@@ -1,6 +1,3 @@
-using SelsaZa.App.Storage;
-using SelsaZa.Core.Logging;
-
 namespace SelsaZa.App.UI;
 
 /// <summary>Fonts, colours and header/footer for the window.</summary>

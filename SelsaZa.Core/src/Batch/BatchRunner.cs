@@ -196,7 +196,7 @@ public sealed class BatchRunner
             // rather than a success.
             if (!File.Exists(temp))
             {
-                throw new System.IO.IOException("The PDF was not created.");
+                throw new IOException("The PDF was not created.");
             }
             // Overwrite is needed when ReplaceExisting lets an older PDF be replaced; a rename
             // target was chosen to be free anyway.
